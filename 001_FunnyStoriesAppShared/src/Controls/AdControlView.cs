@@ -1,0 +1,11 @@
+using Xamarin.Forms;
+
+namespace FunnyStories.AppShared.Controls
+{
+    public class AdControlView : View
+    {
+        public AdControlView()
+        {
+        }
+    }
+}
