@@ -1,7 +1,6 @@
 using System;
 using FunnyStories.AppShared.Pages;
 using Xamarin.Forms;
-using FunnyStories.Shared.Command;
 using FunnyStories.AppShared.Classes;
 using System.Globalization;
 using FunnyStories.Shared.Dto;
