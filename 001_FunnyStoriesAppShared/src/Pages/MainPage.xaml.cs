@@ -225,7 +225,7 @@ namespace FunnyStories.AppShared.Pages
 					// storyDisplayCounter is reset only after AddStoriesToLayout has run. The
 					// first batch after a search therefore continues the previous picture spacing.
 					this.storyDisplayCounter = 1;
-					this.skippNextCategoryChange = true;
+					this.skippNextCategoryChange = !Equals(this.pickerCategory.SelectedItem, this.SearchStoryPage.SelectedCategory);
 					this.pickerCategory.SelectedItem = this.SearchStoryPage.SelectedCategory;
 				}
 				else if (Globals.Settings.LanguageChanged)

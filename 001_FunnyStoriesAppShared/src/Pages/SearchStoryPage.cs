@@ -107,7 +107,7 @@ namespace FunnyStories.AppShared.Pages
         {
             try
             {
-                lblHeader.Text = Globals.LangHelper.Get(eLangString.HeaderUpdateStory);
+                lblHeader.Text = Globals.LangHelper.Get(eLangString.Search);
 
                 lblCategory.Text = Globals.LangHelper.Get(eLangString.ChooseCatgory);
                 pickerCategory.Title = Globals.LangHelper.Get(eLangString.ChooseCatgory);
@@ -185,6 +185,7 @@ namespace FunnyStories.AppShared.Pages
                         // Stored trimmed, the same as the text sent in the request, so callers see
                         // what was actually searched for.
                         SearchString = entrySearch.Text.Trim();
+                        SelectedCategory = pickerCategory.SelectedItem?.ToString();
 
                         Navigation.PopAsync();
                     }
