@@ -287,7 +287,13 @@ namespace FunnyStories.TextHost
                     break;
                 case "scroll":
                     var scroll = Descendants(((NavigationPage)App.MainPage).CurrentPage).OfType<ScrollView>().First();
-                    scroll.SetScrolledPosition(0, Math.Max(0, scroll.ContentSize.Height - scroll.Height));
+                    double end = Math.Max(0, scroll.ContentSize.Height - scroll.Height);
+                    if (scroll.ScrollY == end)
+                    {
+                        // already at the end: the finger goes up a screen and down again
+                        scroll.SetScrolledPosition(0, Math.Max(0, end - scroll.Height));
+                    }
+                    scroll.SetScrolledPosition(0, end);
                     break;
                 case "back":
                     if (!App.MainPage.SendBackButtonPressed())
