@@ -17,20 +17,23 @@ namespace FunnyStories.TextHost
     /// <summary>
     /// The UI thread: runs queued actions one by one, and is the SynchronizationContext of that
     /// thread, so that awaits started there resume there. It also counts what is still to come
-    /// (queued actions, timers, HTTP requests of the process) to tell when the app is idle.
+    /// (queued actions, timers, tasks that the app starts, HTTP requests of the process) to tell
+    /// when the app is idle.
     /// </summary>
     public class MainThread : SynchronizationContext, IObserver<DiagnosticListener>, IObserver<KeyValuePair<string, object>>
     {
         private readonly BlockingCollection<Action> queue = new BlockingCollection<Action>();
         private readonly Thread thread;
         private int pending;
-        private int requests;
+        private readonly ConcurrentDictionary<object, bool> requests = new ConcurrentDictionary<object, bool>();
         private DateTime lastBusy = DateTime.Now;
         private readonly IDisposable subscription;
+        private readonly Scheduler scheduler;
 
         public MainThread()
         {
             subscription = DiagnosticListener.AllListeners.Subscribe(this);
+            scheduler = new Scheduler(this);
             thread = new Thread(Run) { IsBackground = true, Name = "Main" };
             thread.Start();
         }
@@ -42,16 +45,53 @@ namespace FunnyStories.TextHost
             SetSynchronizationContext(this);
             foreach (var action in queue.GetConsumingEnumerable())
             {
-                try
+                // run as a task of the scheduler below, so that the tasks it starts are counted
+                var task = new Task(action);
+                task.RunSynchronously(scheduler);
+                if (task.Exception != null)
                 {
-                    action();
+                    Console.WriteLine(task.Exception.InnerException);
                 }
-                catch (Exception ex)
-                {
-                    Console.WriteLine(ex);
-                }
-                lastBusy = DateTime.Now;
-                Interlocked.Decrement(ref pending);
+                Done();
+            }
+        }
+
+        private void Done()
+        {
+            lastBusy = DateTime.Now;
+            Interlocked.Decrement(ref pending);
+        }
+
+        /// <summary>
+        /// Runs the tasks that the app starts on the thread pool, as the default scheduler does,
+        /// and counts them.
+        /// </summary>
+        private class Scheduler : TaskScheduler
+        {
+            private readonly MainThread main;
+
+            public Scheduler(MainThread main)
+            {
+                this.main = main;
+            }
+
+            protected override void QueueTask(Task task)
+            {
+                Interlocked.Increment(ref main.pending);
+                ThreadPool.UnsafeQueueUserWorkItem(x => { TryExecuteTask(task); main.Done(); }, null);
+            }
+
+            /// <summary>
+            /// Only the main thread's own actions run inline; the rest is queued, and so counted.
+            /// </summary>
+            protected override bool TryExecuteTaskInline(Task task, bool taskWasPreviouslyQueued)
+            {
+                return main.IsCurrent && TryExecuteTask(task);
+            }
+
+            protected override IEnumerable<Task> GetScheduledTasks()
+            {
+                return Enumerable.Empty<Task>();
             }
         }
 
@@ -118,7 +158,7 @@ namespace FunnyStories.TextHost
         {
             get
             {
-                if (pending > 0 || requests > 0)
+                if (pending > 0 || !requests.IsEmpty)
                 {
                     lastBusy = DateTime.Now;
                 }
@@ -151,13 +191,15 @@ namespace FunnyStories.TextHost
 
         void IObserver<KeyValuePair<string, object>>.OnNext(KeyValuePair<string, object> value)
         {
+            // the requests of the process, each from its start to its stop
+            var request = value.Value?.GetType().GetProperty("Request")?.GetValue(value.Value);
             if (value.Key == "System.Net.Http.HttpRequestOut.Start")
             {
-                Interlocked.Increment(ref requests);
+                requests[request] = true;
             }
             else if (value.Key == "System.Net.Http.HttpRequestOut.Stop")
             {
-                Interlocked.Decrement(ref requests);
+                requests.TryRemove(request, out _);
             }
         }
 

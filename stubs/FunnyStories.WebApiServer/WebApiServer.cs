@@ -142,6 +142,7 @@ namespace FunnyStories.WebApiServer
                 }
                 var bytes = Encoding.UTF8.GetBytes(reply);
                 response.ContentType = "application/json";
+                response.ContentLength64 = bytes.Length;
                 response.OutputStream.Write(bytes, 0, bytes.Length);
             }
             catch (Exception ex)
