@@ -27,12 +27,11 @@ namespace FunnyStories.TextHost
         private int pending;
         private readonly ConcurrentDictionary<object, bool> requests = new ConcurrentDictionary<object, bool>();
         private DateTime lastBusy = DateTime.Now;
-        private readonly IDisposable subscription;
         private readonly Scheduler scheduler;
 
         public MainThread()
         {
-            subscription = DiagnosticListener.AllListeners.Subscribe(this);
+            DiagnosticListener.AllListeners.Subscribe(this);
             scheduler = new Scheduler(this);
             thread = new Thread(Run) { IsBackground = true, Name = "Main" };
             thread.Start();
@@ -173,12 +172,6 @@ namespace FunnyStories.TextHost
             {
                 Thread.Sleep(10);
             }
-        }
-
-        public void Stop()
-        {
-            subscription.Dispose();
-            queue.CompleteAdding();
         }
 
         void IObserver<DiagnosticListener>.OnNext(DiagnosticListener listener)
