@@ -88,13 +88,9 @@ namespace FunnyStories.TextHost
 
         private static void Enable(Element element)
         {
-            if (element is VisualElement visual)
+            foreach (var visual in Descendants(element).OfType<VisualElement>())
             {
                 visual.IsPlatformEnabled = true;
-            }
-            foreach (var child in ((IElementController)element).LogicalChildren)
-            {
-                Enable(child);
             }
         }
 
