@@ -57,6 +57,18 @@ namespace FunnyStories.Tests
         }
 
         [Fact]
+        public void RefreshLoadsTheCategoriesOnceTheServerIsUp()
+        {
+            using var s = new Session(start: false);
+            s.Server.Stop();
+            s.Start();
+            s.Server.Start(s.Url);
+            s.Do("tap", "refresh.png");
+            Assert.Contains("Mixed, Animals, Doctors, School = Mixed", s.Screen);
+            Assert.Equal(20, s.Stories);
+        }
+
+        [Fact]
         public void StoryVotesShowTheirToastsAndASecondVoteIsRefused()
         {
             using var s = new Session();
@@ -120,6 +132,7 @@ namespace FunnyStories.Tests
         public void SearchReplacesTheFeedAndALaterCategoryChoiceReloadsIt()
         {
             using var s = new Session();
+            s.Start();
             s.Do("tap", "menu.png");
             s.Do("choose Search");
             Assert.Contains("label \"Search\"", s.Screen);
@@ -134,6 +147,14 @@ namespace FunnyStories.Tests
             s.Do("choose Search");
             s.Do("type", "entry", "bull");
             s.Do("click", "button");
+            Assert.Equal(1, s.Stories);
+            Assert.Contains("bulldozer", s.Screen);
+            for (int i = 0; i < 2; i++)
+            {
+                s.Do("tap", "menu.png");
+                s.Do("choose Settings");
+                s.Do("tap", "back.png");
+            }
             Assert.Equal(1, s.Stories);
             Assert.Contains("bulldozer", s.Screen);
 

@@ -17,7 +17,7 @@ namespace FunnyStories.AppShared.Pages
 	public partial class MainPage : ContentPage
 	{
 		private WebApi webApi;
-		private List<DtoCategory> categories;
+		private List<DtoCategory> categories = new List<DtoCategory>();
 		private int showInterstitialAdCounter = 0;
 		private SearchStoryPage SearchStoryPage;
 		private bool skippNextCategoryChange = false;
@@ -214,12 +214,13 @@ namespace FunnyStories.AppShared.Pages
 			try
 			{
 				// Returning from the search page with results replaces the feed. The search
-				// results become the buffer and the feed is rebuilt from them.
+				// results become the buffer and the feed is rebuilt from them, once.
 				if (this.SearchStoryPage?.Stories != null)
 				{
 					this.displayedStories.Clear();
 					this.displayedImageUrls.Clear();
 					this.bufferStories = this.SearchStoryPage.Stories;
+					this.SearchStoryPage.Stories = null;
 					this.slStories.Children.Clear();
 					this.AddStoriesToLayout();
 					// storyDisplayCounter is reset only after AddStoriesToLayout has run. The
