@@ -302,13 +302,19 @@ namespace FunnyStories.TextHost
                     actionSheet = null;
                     sheet.SetResult(argument);
                     break;
+                case "sleep":
+                    App.SendSleep();
+                    break;
+                case "resume":
+                    App.SendResume();
+                    break;
                 case "show":
                     break;
                 case "quit":
                     Quit();
                     break;
                 default:
-                    Print("commands: tap N, pick N ITEM, type N TEXT, click N, toggle N, scroll, back, choose OPTION, show, quit");
+                    Print("commands: tap N, pick N ITEM, type N TEXT, click N, toggle N, scroll, back, choose OPTION, sleep, resume, show, quit");
                     break;
             }
         }
