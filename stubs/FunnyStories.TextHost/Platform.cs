@@ -3,7 +3,7 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
-using System.Diagnostics;
+using System.Diagnostics.Tracing;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -20,18 +20,17 @@ namespace FunnyStories.TextHost
     /// (queued actions, timers, tasks that the app starts, HTTP requests of the process) to tell
     /// when the app is idle.
     /// </summary>
-    public class MainThread : SynchronizationContext, IObserver<DiagnosticListener>, IObserver<KeyValuePair<string, object>>
+    public class MainThread : SynchronizationContext
     {
         private readonly BlockingCollection<Action> queue = new BlockingCollection<Action>();
         private readonly Thread thread;
         private int pending;
-        private readonly ConcurrentDictionary<object, bool> requests = new ConcurrentDictionary<object, bool>();
+        private readonly Requests requests = Requests.OfTheProcess;
         private DateTime lastBusy = DateTime.Now;
         private readonly Scheduler scheduler;
 
         public MainThread()
         {
-            DiagnosticListener.AllListeners.Subscribe(this);
             scheduler = new Scheduler(this);
             thread = new Thread(Run) { IsBackground = true, Name = "Main" };
             thread.Start();
@@ -157,7 +156,7 @@ namespace FunnyStories.TextHost
         {
             get
             {
-                if (pending > 0 || !requests.IsEmpty)
+                if (pending > 0 || requests.Running > 0)
                 {
                     lastBusy = DateTime.Now;
                 }
@@ -174,32 +173,35 @@ namespace FunnyStories.TextHost
             }
         }
 
-        void IObserver<DiagnosticListener>.OnNext(DiagnosticListener listener)
+        /// <summary>
+        /// The HTTP requests of the process, each counted from HttpClient's start of it, before
+        /// any await of the handler, to its end.
+        /// </summary>
+        private class Requests : EventListener
         {
-            if (listener.Name == "HttpHandlerDiagnosticListener")
+            public static readonly Requests OfTheProcess = new Requests();
+            public int Running;
+
+            protected override void OnEventSourceCreated(EventSource source)
             {
-                listener.Subscribe(this);
+                if (source.Name == "System.Net.Http")
+                {
+                    EnableEvents(source, EventLevel.Informational);
+                }
+            }
+
+            protected override void OnEventWritten(EventWrittenEventArgs e)
+            {
+                if (e.EventName == "RequestStart")
+                {
+                    Interlocked.Increment(ref Running);
+                }
+                else if (e.EventName == "RequestStop")
+                {
+                    Interlocked.Decrement(ref Running);
+                }
             }
         }
-
-        void IObserver<KeyValuePair<string, object>>.OnNext(KeyValuePair<string, object> value)
-        {
-            // the requests of the process, each from its start to its stop
-            var request = value.Value?.GetType().GetProperty("Request")?.GetValue(value.Value);
-            if (value.Key == "System.Net.Http.HttpRequestOut.Start")
-            {
-                requests[request] = true;
-            }
-            else if (value.Key == "System.Net.Http.HttpRequestOut.Stop")
-            {
-                requests.TryRemove(request, out _);
-            }
-        }
-
-        void IObserver<DiagnosticListener>.OnCompleted() { }
-        void IObserver<DiagnosticListener>.OnError(Exception error) { }
-        void IObserver<KeyValuePair<string, object>>.OnCompleted() { }
-        void IObserver<KeyValuePair<string, object>>.OnError(Exception error) { }
     }
 
     public class PlatformServices : IPlatformServices
