@@ -25,6 +25,7 @@ namespace FunnyStories.TextHost
         private readonly BlockingCollection<Action> queue = new BlockingCollection<Action>();
         private readonly Thread thread;
         private int pending;
+        // taken here, so that the listener exists before the app's first request
         private readonly Requests requests = Requests.OfTheProcess;
         private DateTime lastBusy = DateTime.Now;
         private readonly Scheduler scheduler;

@@ -132,6 +132,7 @@ namespace FunnyStories.Tests
         public void SearchReplacesTheFeedAndALaterCategoryChoiceReloadsIt()
         {
             using var s = new Session();
+            // a second start: the language saved at the first no longer reloads the feed on return
             s.Start();
             s.Do("tap", "menu.png");
             s.Do("choose Search");
