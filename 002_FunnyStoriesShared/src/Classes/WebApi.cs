@@ -23,8 +23,8 @@ namespace FunnyStories.Shared.Classes
         private String m_baseAddress;
         private Encryption m_Enc;
         /// <summary>
-        /// A single flag shared by every request. It is set back to false only when a response
-        /// arrives, not when a call throws.
+        /// A single flag shared by every request. It is set back to false when a response
+        /// arrives or a call throws.
         /// </summary>
         private bool hasPendingRequest;
 
@@ -122,9 +122,9 @@ namespace FunnyStories.Shared.Classes
 
             url += route;
 
-            // Escapes characters that are not valid in a URI; characters already escaped are
-            // escaped again.
-            url = Uri.EscapeUriString(url);
+            // Escapes characters that are not valid in a URI; characters already escaped stay
+            // as they are.
+            url = new Uri(url).AbsoluteUri;
 
             return url;
 
@@ -183,6 +183,7 @@ namespace FunnyStories.Shared.Classes
             }
             catch (Exception ex)
             {
+                this.hasPendingRequest = false;
                 if (this.Failed != null)
                     this.Failed(ex.Message, route);
             }
@@ -250,6 +251,7 @@ namespace FunnyStories.Shared.Classes
             }
             catch (Exception ex)
             {
+                this.hasPendingRequest = false;
                 if (this.Failed != null)
                     this.Failed(ex.Message, route);
             }
@@ -333,6 +335,7 @@ namespace FunnyStories.Shared.Classes
             }
             catch (Exception ex)
             {
+                this.hasPendingRequest = false;
                 if (this.Failed != null)
                     this.Failed(ex.Message, route);
             }
@@ -386,6 +389,7 @@ namespace FunnyStories.Shared.Classes
             }
             catch (Exception ex)
             {
+                this.hasPendingRequest = false;
                 if (this.Failed != null)
                     this.Failed(ex.Message, route);
             }
