@@ -1,6 +1,9 @@
 using System;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Threading;
+using System.Threading.Tasks;
 using FunnyStories.AppShared;
 using FunnyStories.AppShared.Classes;
 using FunnyStories.Shared.Classes;
@@ -255,11 +258,19 @@ namespace FunnyStories.Tests
             s.Do("click", "button");
             Assert.Contains("toast: Story updated", s.Log.ToString());
             Assert.Contains("== MainPage ==", s.Screen);
-            Assert.Contains("label \"A giraffe  walked into a  bar !\"", s.Screen);
+            Assert.Contains("label \"A giraffe walked into a bar!\"", s.Screen);
 
             var found = Session.Call<DtoStories>(s.WebApi(), x => x.PostDataEncrypted<DtoStories>(UrlFunnyStories.SearchStories,
                 new DtoSearchStories { SearchString = "giraffe", Language = Globals.Settings.DtoLanguage }));
             Assert.Equal("A giraffe walked into a bar!", found.Result.Stories.Single().Text);
+
+            // the story now in another language than the app's: its own categories, its own chosen
+            s.Do("tap", "pen.png");
+            s.Do("pick", "picker", "Svenska");
+            s.Do("pick", "picker", "Djur", nth: 1);
+            s.Do("click", "button");
+            s.Do("tap", "pen.png");
+            Assert.Contains("Djur, Skolan = Djur", s.Screen);
         }
 
         [Fact]
@@ -273,6 +284,19 @@ namespace FunnyStories.Tests
             s.Do("tap", "menu.png");
             s.Do("choose Exit");
             Assert.True(s.Head.Closed);
+
+            // back while the start's request runs: it is cancelled and the app stays
+            s.Server.Stop();
+            var hung = new TcpListener(IPAddress.Loopback, new Uri(s.Url).Port);
+            hung.Start();
+            var start = Task.Run(s.Start);
+            using (hung.AcceptTcpClient())
+            {
+                hung.Stop();
+                s.Do("back");
+                start.Wait();
+            }
+            Assert.False(s.Head.Closed);
         }
 
         [Fact]

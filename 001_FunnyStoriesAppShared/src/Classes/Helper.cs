@@ -49,7 +49,7 @@ namespace FunnyStories.AppShared.Classes
             {
                 return false;
             }
-            if (y[1].Length < 2)
+            if (y[y.Length - 1].Length < 2)
             {
                 return false;
             }

@@ -170,7 +170,7 @@ namespace FunnyStories.AppShared.Pages
                     {
                         webApi.CancelPendingRequests();
                     }
-                    return false;
+                    return true;
                 }
                 else
                 {
@@ -201,10 +201,11 @@ namespace FunnyStories.AppShared.Pages
                         pickerLanguage.ItemsSource = dtoLanguages.Languages.OrderBy(x => x.Long).Select(x => x.Long).ToList();
 
                         // Setting SelectedItem raises SelectedIndexChanged, which already posts a
-                        // GetCategories request for the story's own language.
+                        // GetCategories request for the story's own language; the request below
+                        // asks for the same language, so the picker shows that language's categories.
                         pickerLanguage.SelectedItem = m_Story.Language.Long;
 
-                        webApi.PostDataEncrypted<DtoCategories>(UrlFunnyStories.GetCategories, Globals.Settings.DtoLanguage);
+                        webApi.PostDataEncrypted<DtoCategories>(UrlFunnyStories.GetCategories, m_Story.Language);
                     }
                     else
                     {
@@ -244,17 +245,17 @@ namespace FunnyStories.AppShared.Pages
                         if (category != null)
                             m_Story.Category = category;
 
-                        // The label gets the editor text as typed, while the server received
-                        // CleanText of it. The two can differ in spacing.
-                        m_Story.Text = editorStory.Text;
+                        // The label gets CleanText of the editor text, as the server received it.
+                        m_Story.Text = CleanText(editorStory.Text);
 
-                        m_Label.Text = editorStory.Text;
+                        m_Label.Text = m_Story.Text;
                         DependencyService.Get<ICrossOsHelper>().ShowToastShort(Globals.LangHelper.Get(eLangString.StoryUpdated));
                         Navigation.PopAsync();
                     }
                     else
                     {
                         DisplayAlert(Globals.LangHelper.Get(eLangString.FailedToUpdateStory), "", "OK");
+                        IsWorking = false;
                         return;
                     }
                 }

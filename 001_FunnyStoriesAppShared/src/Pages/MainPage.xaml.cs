@@ -625,7 +625,7 @@ namespace FunnyStories.AppShared.Pages
 					{
 						this.webApi.CancelPendingRequests();
 					}
-					return false;
+					return true;
 				}
 				else
 				{
@@ -1023,6 +1023,7 @@ namespace FunnyStories.AppShared.Pages
 					else
 					{
 						DisplayAlert(Globals.LangHelper.Get(eLangString.FailedCheckConnection), "", "OK");
+						IsWorking = false;
 						return;
 					}
 				}
@@ -1067,6 +1068,7 @@ namespace FunnyStories.AppShared.Pages
 					else
 					{
 						DisplayAlert(Globals.LangHelper.Get(eLangString.FailedToGetCategories), "", "OK");
+						IsWorking = false;
 						return;
 					}
 				}
@@ -1114,6 +1116,7 @@ namespace FunnyStories.AppShared.Pages
 							DisplayAlert(Globals.LangHelper.Get(eLangString.FailedToGetStories), "", "OK");
 
 						});
+						IsWorking = false;
 						return;
 					}
 				}

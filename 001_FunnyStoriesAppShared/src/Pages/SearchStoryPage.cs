@@ -154,8 +154,8 @@ namespace FunnyStories.AppShared.Pages
                         webApi.CancelPendingRequests();
                     }
                     // While a request is in flight, the first back press only stops the spinner
-                    // and cancels the request; returning false leaves the page open.
-                    return false; 
+                    // and cancels the request; returning true leaves the page open.
+                    return true; 
                 }
 
                 // The page is popped here, and true tells the platform the back press was handled
@@ -192,6 +192,7 @@ namespace FunnyStories.AppShared.Pages
                     else
                     {
                         Helper.SendError("SearchStoryPage:WebApi_Completed", "Search story failed!", dto.Message);
+                        IsWorking = false;
                         return;
                     }
                 }
@@ -200,8 +201,7 @@ namespace FunnyStories.AppShared.Pages
             {
                 Helper.SendError("SearchStoryPage:WebApi_Completed", exception.Message, exception.ToString());
             }
-            // Runs on every path except the not-Ok branch, which returns early and leaves the
-            // spinner running.
+            // The not-Ok branch stops the spinner itself before it returns early.
             IsWorking = false;
         }
 
@@ -237,9 +237,8 @@ namespace FunnyStories.AppShared.Pages
                 {
                     return;
                 }
-                // Rejects one-character text; the length check uses the untrimmed text, so a
-                // single letter with spaces around it still passes.
-                if (entrySearch.Text.Length <= 1)
+                // Rejects one-character text, spaces around it not counted.
+                if (entrySearch.Text.Trim().Length <= 1)
                 {
                     return;
                 }

@@ -104,9 +104,8 @@ namespace FunnyStories.AppShared.Pages
             try
             {
                 // Selection is matched back to a language by its Long name, since the picker only
-                // holds those strings. If nothing was loaded yet, or no name matches, the next
-                // line throws on a null language and the error is only reported.
-                Globals.Settings.DtoLanguage = dtoLanguages.Languages.FirstOrDefault((x) => x.Long == (string)pickerLanguage.SelectedItem);
+                // holds those strings. If no name matches, the saved language stays.
+                Globals.Settings.DtoLanguage = dtoLanguages.Languages.FirstOrDefault((x) => x.Long == (string)pickerLanguage.SelectedItem) ?? Globals.Settings.DtoLanguage;
                 Globals.LangHelper = new FunnyStories.AppShared.Classes.LanguagesHelper(Globals.Settings.DtoLanguage.Short);
                 // Relabels this page straight away with the newly selected language.
                 InitLanguage(false);

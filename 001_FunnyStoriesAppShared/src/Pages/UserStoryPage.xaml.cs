@@ -156,8 +156,8 @@ namespace FunnyStories.AppShared.Pages
 					if (webApi.IsRunning)
 						webApi.CancelPendingRequests();
 
-					// Returning false lets the platform handle the back press as well.
-					return false;
+					// Returning true keeps the platform from handling the back press as well.
+					return true;
 				}
 
 				Navigation.PopAsync();
@@ -193,9 +193,9 @@ namespace FunnyStories.AppShared.Pages
 						// Setting SelectedItem raises pickerLanguage_SelectedIndexChanged, which
 						// itself posts a category request for the selected language.
 						pickerLanguage.SelectedItem = langSelected?.Long;
-						// This request uses the language stored in settings, not the picker's
-						// selection.
-						webApi.PostDataEncrypted<DtoCategories>(UrlFunnyStories.GetCategories, Globals.Settings.DtoLanguage);
+						// This request asks for the picker's selection too, or, with none, for the
+						// language stored in settings.
+						webApi.PostDataEncrypted<DtoCategories>(UrlFunnyStories.GetCategories, langSelected ?? Globals.Settings.DtoLanguage);
 					}
 					else
 					{
@@ -234,6 +234,7 @@ namespace FunnyStories.AppShared.Pages
 					else
 					{
 						DisplayAlert(Globals.LangHelper.Get(eLangString.FailedToUploadUserstory), "", "OK");
+						IsWorking = false;
 						return;
 					}
 				}
