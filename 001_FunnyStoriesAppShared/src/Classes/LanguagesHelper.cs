@@ -41,7 +41,8 @@ namespace FunnyStories.AppShared.Classes
         StoryLiked = 27,
         StoryDisLiked = 28,
         Search = 29,
-        lblShowImages= 30
+        lblShowImages= 30,
+        FailedToGetLanguages = 31
 
     }
 
@@ -89,6 +90,7 @@ namespace FunnyStories.AppShared.Classes
                 dic.Add(eLangString.ApplicationName, "Roliga historier");
                 dic.Add(eLangString.FailedCheckConnection, "Kunde ej nå server!");                
                 dic.Add(eLangString.FailedToGetCategories, "Kunde ej hämta kategorier!");                
+                dic.Add(eLangString.FailedToGetLanguages, "Kunde ej hämta språk!");
                 dic.Add(eLangString.FailedToGetStories, "Kunde ej hämta nya historier!");
                 dic.Add(eLangString.EnterFunnyStory, "Skriv in rolig historia!");
                 dic.Add(eLangString.FailedToUploadUserstory, "Fel vid uppladdning av historien! Försök igen!");
@@ -138,6 +140,7 @@ namespace FunnyStories.AppShared.Classes
                 dic.Add(eLangString.ApplicationName, "Funny stories");
                 dic.Add(eLangString.FailedCheckConnection, "Failed to connect to server!");
                 dic.Add(eLangString.FailedToGetCategories, "Failed to get categories!");
+                dic.Add(eLangString.FailedToGetLanguages, "Failed to get languages!");
                 dic.Add(eLangString.FailedToGetStories, "Failed to get new stories!");
                 dic.Add(eLangString.EnterFunnyStory, "Enter funny story!");
                 dic.Add(eLangString.FailedToUploadUserstory, "Failed to upload story! Please try again!");

@@ -209,7 +209,7 @@ namespace FunnyStories.AppShared.Pages
                     }
                     else
                     {
-                        DisplayAlert(Globals.LangHelper.Get(eLangString.FailedToGetCategories), "", "OK");
+                        DisplayAlert(Globals.LangHelper.Get(eLangString.FailedToGetLanguages), "", "OK");
                         return;
                     }
                 }
