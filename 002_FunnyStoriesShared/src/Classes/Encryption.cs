@@ -58,6 +58,9 @@ namespace FunnyStories.Shared.Classes
 
                 }
 
+                encryptor.Dispose();
+                key.Dispose();
+                aes128.Dispose();
                 return msEncrypt.ToArray();
 
             }
