@@ -86,6 +86,7 @@ namespace FunnyStories.Shared.Classes
                 var key = new Rfc2898DeriveBytes(sharedSecret, salt);
 
                 aes128.Key = key.GetBytes(aes128.KeySize / 8);
+                key.Dispose();
                 using (MemoryStream msDecrypted = new MemoryStream())
                 {
                     using (MemoryStream msEncrypted = new MemoryStream(data))
@@ -105,6 +106,7 @@ namespace FunnyStories.Shared.Classes
                                 msDecrypted.Write(buffer, 0, read);
                             } while (read > 0);
                         }
+                        decryptor.Dispose();
                         // Decompress runs after decryption, which mirrors Encrypt compressing
                         // before it encrypts.
                         return Decompress(msDecrypted.ToArray());
